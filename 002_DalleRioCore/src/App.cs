@@ -9,7 +9,7 @@ public sealed record PurchaseLine(
     int Quantity,
     long UnitCost)
 {
-    public CartonPurchase Carton { get; init; }
+    public CartonPurchase? Carton { get; init; }
 
     public int Pallets { get; init; }
 

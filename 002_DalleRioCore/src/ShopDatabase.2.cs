@@ -204,7 +204,7 @@ VALUES($request,$time,$name,$expected,$counted,$last,$note) RETURNING Id",
         SELECT COALESCE(MAX(EntryId),0) FROM JournalLines WHERE Account=$cash)
 FROM CashCounts WHERE substr(CountedAt,1,10) BETWEEN $start AND $end
 ORDER BY Id DESC LIMIT 61 OFFSET $offset",
-                ("$cash", Account.Cash), ("$start", Day(start)), ("$end", Day(end)),
+                ("$cash", Accounts.Cash), ("$start", Day(start)), ("$end", Day(end)),
                 ("$offset", Offset(page)));
             return ReadPage(command, row =>
             {
@@ -238,8 +238,8 @@ WHERE Id=$id AND SettlementEntry IS NULL AND Id=(SELECT MAX(Id) FROM CashCounts)
             // as a 50 shortage. Counted 1030 gives +30, posted as other income.
             var difference = checked(counted - expected);
             var memo = difference > 0 ? "زيادة جرد الخزنة" : "عجز جرد الخزنة";
-            var lines = difference > 0 ? Pair(Account.Cash, Account.OtherIncome, difference)
-                : Pair(Account.CashShort, Account.Cash, checked(-difference));
+            var lines = difference > 0 ? Pair(Accounts.Cash, Accounts.OtherIncome, difference)
+                : Pair(Accounts.Expenses, Accounts.Cash, checked(-difference));
             // The journal entry and the SettlementEntry link are written in one transaction.
             // SettlementEntry is UNIQUE, so one entry can settle only one count.
             var entry = Post(connection, tx, Today(), $"{memo} #{countId} · {reason}", "cash-count", Key(countId), null, lines)!.Value;
@@ -252,7 +252,7 @@ WHERE Id=$id AND SettlementEntry IS NULL AND Id=(SELECT MAX(Id) FROM CashCounts)
         {
             using var command = Command(connection, tx,
                 "SELECT COALESCE(SUM(Debit-Credit),0),COALESCE(MAX(EntryId),0) FROM JournalLines WHERE Account=$cash",
-                ("$cash", Account.Cash));
+                ("$cash", Accounts.Cash));
             using var row = command.ExecuteReader();
             // An aggregate always yields one row, and COALESCE gives 0 and 0 when no cash lines
             // exist.
@@ -300,8 +300,8 @@ PRAGMA user_version=3;");
             name = name.Trim();
             if (name.Length > 120 || name.Length == 0)
                 throw new ShopException("اكتب اسم الموظف بحد أقصى 120 حرف.");
-            // At least one section is required, and no bits outside ShopSection.All are allowed.
-            if (sections == ShopSection.None || (sections & ~ShopSection.All) != 0)
+            // At least one section is required, and no bits outside StaffSections are allowed.
+            if (sections == ShopSection.None || (sections & ~StaffSections) != 0)
                 throw new ShopException("اختار قسم واحد على الأقل من صلاحيات الموظف.");
             // Setting a new emergency password and removing it in the same call are mutually
             // exclusive.

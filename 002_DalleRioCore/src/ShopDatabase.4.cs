@@ -130,7 +130,7 @@ public sealed partial class ShopDatabase
         var packaging = draft.Packaging
             ?? existing?.Packaging
             ?? new SupplyPackaging(
-                units > 1 ? SupplyMode.CaseTracked : SupplyMode.UnitTracked,
+                units > 1 ? SupplyMode.Case : SupplyMode.Individual,
                 null, null, "عبوة", "", "");
         // When only UnitsPerPack changes on an existing product, the stored packaging no longer
         // matches the pack size, so the mode is rederived from it and the pallet count is cleared
@@ -140,7 +140,7 @@ public sealed partial class ShopDatabase
         {
             packaging = packaging with
             {
-                Mode = units > 1 ? SupplyMode.CaseTracked : SupplyMode.UnitTracked,
+                Mode = units > 1 ? SupplyMode.Case : SupplyMode.Individual,
                 CasesPerPallet = null,
             };
         }

@@ -371,7 +371,7 @@ public sealed partial class ShopDatabase
                 "اكتب أعداد الكرتونة والبالتة كأرقام صحيحة موجبة، أو سيب الخانة فاضية.")
             : value;
     }
-    private sealed record InventoryImportRow(int Number, ProductDraft Draft, string? ImageFile);
+    private sealed record InventoryImportRow(int Number, ProductDraft Draft, string ImageFile);
 
     private sealed class InventoryImages(ZipArchive? archive, string? directory) : IDisposable
     {

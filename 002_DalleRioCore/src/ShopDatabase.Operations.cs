@@ -152,10 +152,10 @@ public sealed partial class ShopDatabase {
             "FROM PurchaseLines WHERE PurchaseNumber=$number ORDER BY rowid",
             ("$number", number));
         return ReadRows(command, row => new PurchaseLine(row.GetInt64(0), row.GetString(1),
-            row.GetInt32(2), row.GetInt64(3),
-            row.IsDBNull(4) ? null : new Carton(row.GetInt32(4), row.GetInt32(5), row.GetInt64(6)),
-            row.GetInt64(7), row.IsDBNull(8) ? 0 : row.GetInt32(8),
-            row.IsDBNull(9) ? null : row.GetInt32(9)));
+            row.GetInt32(2), row.GetInt64(3)) {
+            Carton = row.IsDBNull(4) ? null : new CartonPurchase(row.GetInt32(4), row.GetInt32(5), row.GetInt64(6)),
+            RecordedTotal = row.IsDBNull(7) ? null : row.GetInt64(7), Pallets = row.IsDBNull(8) ? 0 : row.GetInt32(8),
+            CasesPerPallet = row.IsDBNull(9) ? null : row.GetInt32(9) });
     }
 
     public BusinessPage<LedgerLine> SupplierLedger(long supplierId, int page) {

@@ -139,7 +139,7 @@ public sealed partial class ShopDatabase
             }
             // Any invalid new row aborts the whole import, because the transaction is never
             // committed. The row's message is rewrapped with its sheet row number.
-            try { SaveProduct(connection, tx, null, draft with { Image = image }); }
+            try { SaveProduct(connection, tx, null, draft with { Image = image }, 0); }
             catch (ShopException error) { throw InvalidInventoryRow(excelRow, error.Message); }
             created++;
             if (!complete) incompletePackagingAccepted++;

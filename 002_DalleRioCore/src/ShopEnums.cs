@@ -36,6 +36,7 @@ public enum ReportKind
 [Flags]
 public enum ShopSection
 {
+    None = 0,
     Cashier = 1,
     Inventory = 2,
     Invoices = 4,
