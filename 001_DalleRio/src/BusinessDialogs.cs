@@ -1,3 +1,9 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using DalleRio.Core;
+
 namespace DalleRio;
 
 internal static class BusinessDialogs
@@ -32,17 +38,17 @@ internal static class BusinessDialogs
         form.Add(permissions);
         (ShopSection Section, string Label)[] sections =
         [
-            (ShopSection.Terminal, "الكاشير"),
+            (ShopSection.Cashier, "الكاشير"),
             (ShopSection.Inventory, "المخزون"),
-            (ShopSection.Receipts, "سجل الفواتير"),
+            (ShopSection.Invoices, "سجل الفواتير"),
             (ShopSection.Purchases, "المشتريات"),
-            (ShopSection.Treasury, "الخزنة"),
-            (ShopSection.Ledger, "المحاسبة"),
+            (ShopSection.Cash, "الخزنة"),
+            (ShopSection.Accounting, "المحاسبة"),
             (ShopSection.Reports, "التقارير"),
-            (ShopSection.Dashboard, "الرئيسية")
+            (ShopSection.Overview, "الرئيسية")
         ];
         // A new employee starts with only the cashier section checked.
-        var allowed = employee?.Sections ?? ShopSection.Terminal;
+        var allowed = employee?.Sections ?? ShopSection.Cashier;
         foreach (var (section, label) in sections)
             permissions.Children.Add(new CheckBox
             {
@@ -222,7 +228,7 @@ internal static class BusinessDialogs
             {
                 0 => PurchaseMethod.Credit,
                 1 => PurchaseMethod.Cash,
-                _ => PurchaseMethod.Card
+                _ => PurchaseMethod.Bank
             };
             var note = reason.Text;
             await Task.Run(() => db.ReturnPurchaseForUser(
@@ -242,7 +248,7 @@ internal static class BusinessDialogs
         return value;
     }
 
-    public static bool Receive(Window owner, ShopDatabase db, ShopSession session, Supplier? supplier)
+    public static bool Receive(Window owner, ShopDatabase db, ShopSession session, Supplier? supplier = null)
     {
         if (supplier is null)
         {
@@ -389,7 +395,7 @@ internal static class BusinessDialogs
                 defaultCarton?.Count,
                 product.Packaging.CasesPerPallet,
                 product.Packaging.SellingUnit);
-            if (product.Packaging.Mode == SupplyMode.None)
+            if (product.Packaging.Mode == SupplyMode.Unknown)
                 dialog.Hint("مواصفة التوريد غير موثّقة. الكمية هنا بوحدة البيع فقط؛ حدّد الكرتونة من تعديل الصنف.");
             var lastCarton = size <= 1 ? null : db.LastCartonPrice(product.Id, size);
             // Mode 1 (price per carton) is picked only for multi-unit packs when the previous row

@@ -21,8 +21,8 @@ internal sealed class BusinessForm : FormWindow
         Closing += (_, e) => e.Cancel |= saving;
 
     public TextBox Field(string name, string value = "", int max = 120, bool numeric = false,
-        Panel panel = null)
-        => Input(name, value, max, numeric, panel);
+        Panel parent = null)
+        => Input(name, value, max, numeric, parent);
 
     public PasswordBox Secret(string label)
     {
@@ -50,16 +50,16 @@ internal sealed class BusinessForm : FormWindow
         => Action(text, callback, panel: panel);
 
     public ComboBox Choice<T>(string label, IEnumerable<T> options,
-        string member = null, Panel panel = null)
+        string display = null, Panel parent = null)
     {
         // The first option starts selected; with an empty list nothing is selected.
         var combo = new ComboBox
         {
             ItemsSource = options, SelectedIndex = 0,
-            DisplayMemberPath = member ?? "", Margin = new Thickness(0, 0, 0, 8)
+            DisplayMemberPath = display ?? "", Margin = new Thickness(0, 0, 0, 8)
         };
         AutomationProperties.SetName(combo, label);
-        var target = panel?.Children ?? Fields.Children;
+        var target = parent?.Children ?? Fields.Children;
         target.Add(new Label
         {
             Content = label, Target = combo, Padding = new Thickness(0, 5, 0, 4),

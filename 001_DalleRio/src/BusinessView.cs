@@ -117,7 +117,7 @@ public partial class BusinessView : UserControl, IComponentConnector
         (string heading, string description, string action, string secondary, string[] tabs) = area switch
         {
             BusinessArea.Home => ("نظرة عامة", "أداء المحل خلال الفترة المختارة", "فتح الكاشير",
-                "فاتورة مشتريات", []),
+                "فاتورة مشتريات", Array.Empty<string>()),
             BusinessArea.Purchases => ("المشتريات", "فواتير التوريد وأرصدة الموردين",
                 "فاتورة مشتريات", "مورد جديد", ["فواتير المشتريات", "الموردون"]),
             BusinessArea.Cash => ("الخزنة", "رصيد النقدية والحركات والجرد", "جرد الخزنة", "إيداع",
@@ -143,7 +143,7 @@ public partial class BusinessView : UserControl, IComponentConnector
             _ => "TrendIcon",
         });
         PrimaryAction.Visibility = Visible(action.Length > 0
-            && (area != BusinessArea.Home || session.CanAccess(ShopSection.Sales)));
+            && (area != BusinessArea.Home || session.CanAccess(ShopSection.Cashier)));
         SecondaryAction.Content = secondary;
         SecondaryAction.Visibility = Visible(secondary.Length > 0
             && (area != BusinessArea.Home || session.CanAccess(ShopSection.Purchases)));
@@ -515,7 +515,7 @@ public partial class BusinessView : UserControl, IComponentConnector
         {
             ReportKind.Sales => Project(page, ["التاريخ", "الفواتير", "كاش", "فيزا", "إجمالي المبيعات"], item => new Row(null,
                 DisplayDay(item.Label), item.Count.ToString(), Amount(item.Extra), Amount(item.Amount - item.Extra), Amount(item.Amount))),
-            ReportKind.Employees => Project(page, ["الموظف", "رقم الموظف", "الفواتير", "كاش", "فيزا", "الإجمالي"],
+            ReportKind.EmployeeSales => Project(page, ["الموظف", "رقم الموظف", "الفواتير", "كاش", "فيزا", "الإجمالي"],
                 item => new Row(null, item.Label, item.Detail.Length == 0 ? "—" : item.Detail, item.Count.ToString(),
                     Amount(item.Extra), Amount(item.Amount - item.Extra), Amount(item.Amount))),
             ReportKind.Stock => Project(page, ["الصنف", "الفئة", "الرصيد", "القيمة المعروفة", "وحدات بلا تكلفة"], item => new Row(null,
@@ -668,7 +668,7 @@ public partial class BusinessView : UserControl, IComponentConnector
         if (!CanUseArea) return;
         if (area == BusinessArea.Home)
         {
-            if (session.CanAccess(ShopSection.Sales)) CashierRequested?.Invoke();
+            if (session.CanAccess(ShopSection.Cashier)) CashierRequested?.Invoke();
             return;
         }
         if (area == BusinessArea.Cash)
@@ -944,7 +944,7 @@ public partial class BusinessView : UserControl, IComponentConnector
     /// <summary>Permission section that guards each business area.</summary>
     private static ShopSection Section(BusinessArea destination) => destination switch
     {
-        BusinessArea.Home => ShopSection.BusinessOverview,
+        BusinessArea.Home => ShopSection.Overview,
         BusinessArea.Purchases => ShopSection.Purchases,
         BusinessArea.Accounting => ShopSection.Accounting,
         BusinessArea.Reports => ShopSection.Reports,
@@ -1081,6 +1081,8 @@ public partial class BusinessView : UserControl, IComponentConnector
         "cash-count" => "تسوية جرد الخزنة",
         "valuation" => "تقييم",
         "adjustment" => "تسوية مخزون",
+        "sale-return" => "مرتجع بيع",
+        "purchase-return" => "مرتجع شراء",
         _ => "قيد يدوي",
     };
 }

@@ -81,7 +81,7 @@ internal sealed class LicenseService
             var scope = new ManagementScope(@"\\.\root\cimv2");
             using var query = new ManagementObjectSearcher(scope,
                 new ObjectQuery("SELECT UUID FROM Win32_ComputerSystemProduct"),
-                new EnumerationOptions { Timeout = TimeSpan.FromSeconds(3), ReturnImmediately = true });
+                new System.Management.EnumerationOptions { Timeout = TimeSpan.FromSeconds(3), ReturnImmediately = true });
             using var rows = query.Get();
             foreach (ManagementBaseObject row in rows)
                 using (row)

@@ -118,8 +118,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         InitializeComponent();
         DataContext = this;
         navigation = [
-            (HomeTab, ShopSection.Dashboard), (CashierTab, ShopSection.Cashier),
-            (InventoryTab, ShopSection.Inventory), (HistoryTab, ShopSection.Receipts),
+            (HomeTab, ShopSection.Overview), (CashierTab, ShopSection.Cashier),
+            (InventoryTab, ShopSection.Inventory), (HistoryTab, ShopSection.Invoices),
             (PurchasesTab, ShopSection.Purchases), (CashTab, ShopSection.Cash),
             (EmployeesTab, ShopSection.Employees), (AccountingTab, ShopSection.Accounting),
             (ReportsTab, ShopSection.Reports), (SettingsTab, ShopSection.Settings)];
@@ -530,7 +530,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             var settings = await Task.Run(db.Printer);
             // With no drawer configured, nothing is attempted and no status is shown.
-            if (settings.DrawerMode == CashDrawerMode.None) return;
+            if (settings.DrawerMode == CashDrawerMode.Disabled) return;
             await ReceiptPrinter.OpenDrawer(settings);
             SetStatus("تم فتح درج الكاشير.");
         }
@@ -876,7 +876,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     }
     private async Task LoadHistory()
     {
-        if (!session.CanAccess(ShopSection.Receipts)) return;
+        if (!session.CanAccess(ShopSection.Invoices)) return;
         var generation = ++historyGeneration;
         // The top of the cursor stack is the upper bound for this page.
         var before = historyPages[^1];
@@ -918,7 +918,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     }
     private async void OpenReceipt(object sender, RoutedEventArgs e)
     {
-        if (!session.CanAccess(ShopSection.Receipts) || HistoryGrid.SelectedItem is not ReceiptRow row) return;
+        if (!session.CanAccess(ShopSection.Invoices) || HistoryGrid.SelectedItem is not ReceiptRow row) return;
         await Run(async () =>
         {
             var receipt = await Task.Run(() => db.ReadReceipt(row.Receipt.RequestId))
@@ -941,7 +941,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     }
     private async void Reprint(object sender, RoutedEventArgs e)
     {
-        if (!session.CanAccess(ShopSection.Receipts) || HistoryGrid.SelectedItem is not ReceiptRow row) return;
+        if (!session.CanAccess(ShopSection.Invoices) || HistoryGrid.SelectedItem is not ReceiptRow row) return;
         // Reprinting goes through the same path as after a sale, so the print status and error
         // text are identical.
         await Run(async () => await PrintAfterSale(await Task.Run(() => db.ReadReceipt(row.Receipt.RequestId))
@@ -1001,7 +1001,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         { SetStatus("اختار طابعة ومقاس ورق الأول.", true); return; }
         var drawerPort = DrawerPort.Text.Trim();
         // The serial drawer mode cannot work without a port name.
-        if (drawerMode == (int)CashDrawerMode.SerialData && drawerPort.Length == 0)
+        if (drawerMode == (int)CashDrawerMode.Serial && drawerPort.Length == 0)
         { SetStatus("اختار منفذ USB/COM لدرج الكاشير.", true); return; }
         await Run(async () =>
         {

@@ -248,6 +248,86 @@ internal sealed class ProductWindow : FormWindow
     private readonly Func<ProductDraft, int, Task> saveProduct;
     private bool submitting;
 
+    public ProductWindow(Product? product, byte[]? image, IReadOnlyList<ProductClassification> classifications,
+        CatalogSelection selection, Func<ProductDraft, int, Task> saveProduct)
+        : base(product is null ? "إضافة صنف" : "تعديل الصنف", 560, "BoxIcon")
+    {
+        this.image = image;
+        this.saveProduct = saveProduct;
+        originalPacking = product?.Packaging ?? new SupplyPackaging(SupplyMode.Unknown);
+        originalUnitsPerPack = product?.UnitsPerPack ?? 1;
+        name = Input("اسم الصنف", product?.Name ?? "");
+        department = ClassificationField("القسم", Fields);
+        department.ItemsSource = ProductDepartments.Presets.Keys
+            .Concat(classifications.Select(item => item.Department)).Distinct()
+            .Select(value => new CatalogChoice(CatalogFilters.DepartmentLabel(value), value)).ToArray();
+        var startDepartment = product?.Department ?? selection.Department;
+        department.SelectedItem = department.Items.OfType<CatalogChoice>()
+            .FirstOrDefault(choice => choice.Value == startDepartment) ?? department.Items[0];
+        category = ClassificationField("الفئة", Fields);
+        var customFields = new StackPanel();
+        customCategory = Input("اسم الفئة الجديدة", "", 60, holder: customFields);
+        Fields.Children.Add(customFields);
+        // The categories follow the department: its presets and the categories already in use,
+        // then the "new category" entry whose name comes from the box below.
+        void FillCategories(string? keep)
+        {
+            var chosen = (department.SelectedItem as CatalogChoice)?.Value ?? "";
+            CatalogChoice[] choices = [.. (ProductDepartments.Presets.TryGetValue(chosen, out var presets) ? presets : [])
+                .Concat(classifications.Where(item => item.Department == chosen).Select(item => item.Category))
+                .Distinct().Select(value => new CatalogChoice(value, value)), new("فئة جديدة…", null)];
+            category.ItemsSource = choices;
+            category.SelectedItem = choices.FirstOrDefault(choice => choice.Value == keep) ?? choices[0];
+        }
+        FillCategories(product?.Category ?? selection.Category);
+        department.SelectionChanged += (_, _) => FillCategories((category.SelectedItem as CatalogChoice)?.Value);
+        void ShowCustom() => customFields.Visibility = category.SelectedItem is CatalogChoice { Value: null }
+            ? Visibility.Visible : Visibility.Collapsed;
+        category.SelectionChanged += (_, _) => ShowCustom();
+        ShowCustom();
+        barcode = Input("الباركود · اختياري", product?.Barcode ?? "", 80);
+        barcode.FlowDirection = FlowDirection.LeftToRight;
+        price = Input("سعر بيع الوحدة بالجنيه", product is null ? "" : EditableMoney(product.Price), 12, @decimal: true);
+        // The index is the SupplyMode: 0 is the "choose" placeholder, 1 by the piece, 2 by the case.
+        supplyMode = ClassificationField("توريد المورد", Fields);
+        supplyMode.ItemsSource = new CatalogChoice[]
+        {
+            new("اختار نوع التوريد", null), new("بالقطعة / الشكارة", "1"), new("كرتونة / شرنك", "2")
+        };
+        supplyMode.SelectedIndex = (int)originalPacking.Mode;
+        var packFields = new StackPanel();
+        packSize = Input("عدد وحدات البيع في الكرتونة", originalUnitsPerPack > 1 ? originalUnitsPerPack.ToString(CultureInfo.InvariantCulture) : "",
+            9, @decimal: true, holder: packFields);
+        palletSize = Input("عدد الكراتين في بالتة الشحن · اختياري",
+            originalPacking.CasesPerPallet?.ToString(CultureInfo.InvariantCulture) ?? "", 9, @decimal: true, holder: packFields);
+        innerSize = Input("الوحدات الداخلية في الكرتونة · اختياري",
+            originalPacking.CaseInnerUnits?.ToString(CultureInfo.InvariantCulture) ?? "", 9, @decimal: true, holder: packFields);
+        Fields.Children.Add(packFields);
+        void ShowPacking() => packFields.Visibility = supplyMode.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed;
+        supplyMode.SelectionChanged += (_, _) => ShowPacking();
+        ShowPacking();
+        sellingUnit = Input("وحدة البيع", originalPacking.SellingUnit, 60);
+        preview = new Image { Height = 96, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 4, 0, 4) };
+        Fields.Children.Add(preview);
+        var imageActions = new WrapPanel();
+        Fields.Children.Add(imageActions);
+        browse = Action("اختيار صورة", () => LoadImage(null, new RoutedEventArgs()), panel: imageActions);
+        remove = Action("حذف الصورة", () =>
+        {
+            this.image = null;
+            SetImage();
+        }, panel: imageActions);
+        if (product is null)
+        {
+            Note("الرصيد الافتتاحي · اختياري");
+            opening = QuantityFields(1, 0, null, null, "عبوة");
+        }
+        save = Action("حفظ الصنف", Save, true);
+        Action("إلغاء", Cancel, dismiss: true);
+        SetImage();
+        Loaded += delegate { name.Focus(); };
+    }
+
     private static ComboBox ClassificationField(string label, Panel fields)
     {
         var picker = CatalogFilters.CreatePicker(label);

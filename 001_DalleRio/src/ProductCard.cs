@@ -21,12 +21,12 @@ public sealed record ProductCard(Product Product, ImageSource? Image)
     public string ClassificationText => $"{CatalogFilters.DepartmentLabel(Product.Department)} · {Product.Category}";
 
     /// <summary>
-    /// Only BulkPack shows a count with its selling unit, for example 12 units per pack; any other
+    /// Only Case shows a count with its selling unit, for example 12 units per pack; any other
     /// mode reads as undocumented.
     /// </summary>
-    public string PackSizeText => Product.Packaging.Mode == SupplyMode.BulkPack
+    public string PackSizeText => Product.Packaging.Mode == SupplyMode.Case
         ? $"{Product.UnitsPerPack} {Product.Packaging.SellingUnit}"
-        : Product.Packaging.Mode == SupplyMode.IndividualUnit
+        : Product.Packaging.Mode == SupplyMode.Individual
             ? "بالقطعة / الشكارة"
             : "غير موثّق";
 

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.IO.Ports;
 using System.Printing;
 using System.Runtime.InteropServices;
@@ -83,7 +84,7 @@ static class ReceiptPrinter
 
     public static async Task OpenDrawer(PrinterSettings settings)
     {
-        if (settings.DrawerMode == CashDrawerMode.None) return;
+        if (settings.DrawerMode == CashDrawerMode.Disabled) return;
         await Queue.WaitAsync();
         try { await Sta(() => SendDrawer(settings)); }
         finally { Queue.Release(); }
@@ -94,7 +95,7 @@ static class ReceiptPrinter
         // ESC p command: the pin from settings, then pulse on and off times of 0x19 and 0xFA. It
         // is sent unchanged over serial or as a raw print job.
         byte[] command = [0x1B, 0x70, (byte)settings.DrawerPin, 0x19, 0xFA];
-        if (settings.DrawerMode == CashDrawerMode.SerialRj11)
+        if (settings.DrawerMode == CashDrawerMode.Serial)
         {
             if (settings.DrawerPort.Length == 0)
                 throw new ShopException("اختار منفذ USB/COM لدرج الكاشير.");
