@@ -66,7 +66,7 @@ public static class Licensing
 
         // The caller owns the returned key and must dispose it; on an import failure it is
         // disposed here.
-        ECDsaCng verifier = new();
+        ECDsa verifier = ECDsa.Create();
         try
         {
             verifier.ImportParameters(new ECParameters

@@ -6,6 +6,9 @@ namespace DalleRio.Core.Tests;
 sealed class TestStore : IDisposable
 {
     public static readonly StoreLicense License = new(new string('A', 64), Guid.NewGuid(), "محل التجربة");
+    public const string ManagerPassword = "كلمة سر المدير 2026";
+    public static DateOnly Today => DateOnly.FromDateTime(DateTime.Now);
+    private ShopSession? manager;
 
     public TestStore(StoreLicense? license = null)
     {
@@ -17,18 +20,34 @@ sealed class TestStore : IDisposable
     public string FilePath => Path.Combine(Folder, "shop.sqlite");
     public ShopDatabase Db { get; }
 
-    /// <summary>Signs in by badge as a new active employee with these sections.</summary>
-    public ShopSession Staff(ShopSection sections) =>
-        Db.SignInEmployeeBadge(Db.SaveEmployee(null, "موظف " + sections, true, sections).Barcode);
+    /// <summary>Sets the manager password up once (it is slow on purpose) and returns the session.</summary>
+    public ShopSession Manager() => manager ??= Db.SetUpManager(ManagerPassword);
 
-    public long Scalar(string sql)
+    /// <summary>Signs in by badge as a new active employee with these sections.</summary>
+    public ShopSession Staff(ShopSection sections) => Db.SignInEmployeeBadge(
+        Db.SaveEmployee(null, "موظف " + (int)sections, true, sections, manager: manager).Barcode);
+
+    public long Product(string name, long price, int stock, string barcode = "", int unitsPerPack = 1,
+        string category = "أصناف متنوعة") =>
+        Db.SaveProduct(null, new ProductDraft(name, category, barcode, price, null!) { UnitsPerPack = unitsPerPack }, stock);
+
+    public int Stock(long product) => Db.FindProduct(product)!.Stock;
+
+    /// <summary>Sells one line for exactly its total in cash.</summary>
+    public Receipt Sell(ShopSession session, long product, long price, int quantity) =>
+        Db.CompleteSaleForUser(Guid.NewGuid(), [new SaleItem(product, "صنف " + product, price, quantity)],
+            new Payment(PaymentMethod.Cash, price * quantity), session);
+
+    public object? Sql(string sql)
     {
         using var connection = new SqliteConnection($"Data Source={FilePath};Pooling=False");
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText = sql;
-        return (long)command.ExecuteScalar()!;
+        return command.ExecuteScalar();
     }
+
+    public long Scalar(string sql) => (long)Sql(sql)!;
 
     public void Dispose() => Directory.Delete(Folder, true);
 }
