@@ -515,7 +515,7 @@ internal static class BusinessDialogs
     /// </summary>
     private static string EditAmount(long? amount) => amount is null
         ? ""
-        : (amount.Value / 100m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+        : FormWindow.EditableMoney(amount.Value);
 
     public static bool RecordCashMovement(Window owner, ShopDatabase db, CashMovement movement)
     {

@@ -76,9 +76,12 @@ public sealed class CatalogFilters : StackPanel
             .Where(item => chosen is null || item.Department == chosen).Select(item => item.Category), name => name, keep);
     }
 
-    private static void Fill(ComboBox picker, string all, IEnumerable<string> values, Func<string, string> label, string? keep)
+    private static void Fill(ComboBox picker, string all, IEnumerable<string> values, Func<string, string> label, string? keep) =>
+        Show(picker, [new(all, null), .. values.Distinct().Order().Select(value => new CatalogChoice(label(value), value))], keep);
+
+    /// <summary>Shows these choices, selecting the one whose value is <paramref name="keep"/>, else the first.</summary>
+    internal static void Show(ComboBox picker, CatalogChoice[] choices, string? keep)
     {
-        CatalogChoice[] choices = [new(all, null), .. values.Distinct().Order().Select(value => new CatalogChoice(label(value), value))];
         picker.ItemsSource = choices;
         picker.SelectedItem = choices.FirstOrDefault(choice => choice.Value == keep) ?? choices[0];
     }

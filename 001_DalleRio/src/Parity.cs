@@ -258,12 +258,9 @@ internal sealed class ProductWindow : FormWindow
         originalUnitsPerPack = product?.UnitsPerPack ?? 1;
         name = Input("اسم الصنف", product?.Name ?? "");
         department = ClassificationField("القسم", Fields);
-        department.ItemsSource = ProductDepartments.Presets.Keys
+        CatalogFilters.Show(department, [.. ProductDepartments.Presets.Keys
             .Concat(classifications.Select(item => item.Department)).Distinct()
-            .Select(value => new CatalogChoice(CatalogFilters.DepartmentLabel(value), value)).ToArray();
-        var startDepartment = product?.Department ?? selection.Department;
-        department.SelectedItem = department.Items.OfType<CatalogChoice>()
-            .FirstOrDefault(choice => choice.Value == startDepartment) ?? department.Items[0];
+            .Select(value => new CatalogChoice(CatalogFilters.DepartmentLabel(value), value))], product?.Department ?? selection.Department);
         category = ClassificationField("الفئة", Fields);
         var customFields = new StackPanel();
         customCategory = Input("اسم الفئة الجديدة", "", 60, holder: customFields);
@@ -273,11 +270,9 @@ internal sealed class ProductWindow : FormWindow
         void FillCategories(string? keep)
         {
             var chosen = (department.SelectedItem as CatalogChoice)?.Value ?? "";
-            CatalogChoice[] choices = [.. (ProductDepartments.Presets.TryGetValue(chosen, out var presets) ? presets : [])
+            CatalogFilters.Show(category, [.. (ProductDepartments.Presets.TryGetValue(chosen, out var presets) ? presets : [])
                 .Concat(classifications.Where(item => item.Department == chosen).Select(item => item.Category))
-                .Distinct().Select(value => new CatalogChoice(value, value)), new("فئة جديدة…", null)];
-            category.ItemsSource = choices;
-            category.SelectedItem = choices.FirstOrDefault(choice => choice.Value == keep) ?? choices[0];
+                .Distinct().Select(value => new CatalogChoice(value, value)), new("فئة جديدة…", null)], keep);
         }
         FillCategories(product?.Category ?? selection.Category);
         department.SelectionChanged += (_, _) => FillCategories((category.SelectedItem as CatalogChoice)?.Value);
