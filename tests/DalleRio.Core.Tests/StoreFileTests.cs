@@ -49,13 +49,7 @@ public class StoreFileTests
         Assert.Equal(4, store.Stock(id));
         Assert.Throws<ShopException>(() => new ShopDatabase(other.FilePath, TestStore.License).Initialize());
         var notes = Path.Combine(store.Folder, "notes.sqlite");
-        using (var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={notes};Pooling=False"))
-        {
-            connection.Open();
-            using var command = connection.CreateCommand();
-            command.CommandText = "CREATE TABLE Notes (Text TEXT)";
-            command.ExecuteNonQuery();
-        }
+        store.Sql("CREATE TABLE Notes (Text TEXT)", notes);
         Assert.Throws<ShopException>(() => new ShopDatabase(notes, TestStore.License).Initialize());
     }
 

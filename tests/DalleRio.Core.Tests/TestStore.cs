@@ -38,9 +38,10 @@ sealed class TestStore : IDisposable
         Db.CompleteSaleForUser(Guid.NewGuid(), [new SaleItem(product, "صنف " + product, price, quantity)],
             new Payment(PaymentMethod.Cash, price * quantity), session);
 
-    public object? Sql(string sql)
+    /// <summary>Runs SQL on this store's file, or on another file in its folder.</summary>
+    public object? Sql(string sql, string? file = null)
     {
-        using var connection = new SqliteConnection($"Data Source={FilePath};Pooling=False");
+        using var connection = new SqliteConnection($"Data Source={file ?? FilePath};Pooling=False");
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText = sql;
