@@ -28,7 +28,9 @@ public sealed partial class ShopDatabase
             unit = Column(cells, "وحدة البيع"), source = Column(cells, "المصدر"),
             notes = Column(cells, "ملاحظات"), image = Column(cells, "الصورة");
         var rows = new List<InventoryImportRow>();
-        foreach (var row in sheet.RowsUsed().Where(row => row.RowNumber() > header!.RowNumber()))
+        // The required columns were found, so the header row exists.
+        int first = header!.RowNumber();
+        foreach (var row in sheet.RowsUsed().Where(row => row.RowNumber() > first))
         {
             if (row.CellsUsed().All(cell => CellText(cell).Length == 0)) continue;
             int number = row.RowNumber();
