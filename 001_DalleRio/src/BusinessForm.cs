@@ -127,6 +127,8 @@ internal sealed class BusinessForm : FormWindow
             ItemsSource = (IEnumerable)rows,
             MinHeight = 140,
             MaxHeight = 315,
+            AutoGenerateColumns = false,
+            IsReadOnly = true,
         };
         foreach (var column in columns)
             grid.Columns.Add(new DataGridTextColumn
