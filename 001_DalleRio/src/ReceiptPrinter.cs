@@ -24,7 +24,7 @@ static class ReceiptPrinter
     [DllImport("winspool.drv", EntryPoint = "OpenPrinter", SetLastError = true, CharSet = CharSet.Unicode)]
     static extern bool OpenPrinter(string name, out nint printer, nint defaults);
 
-    [DllImport("winspool.drv", EntryPoint = "StartDocPrinter", SetLastError = true)]
+    [DllImport("winspool.drv", EntryPoint = "StartDocPrinter", SetLastError = true, CharSet = CharSet.Unicode)]
     static extern int StartDocPrinter(nint printer, int level, ref DocInfo document);
 
     [DllImport("winspool.drv", EntryPoint = "StartPagePrinter", SetLastError = true)]
