@@ -89,14 +89,24 @@ internal sealed class BackupScheduler : IDisposable
         // later in the background.
         destination = Path.GetFullPath(destination);
         Directory.CreateDirectory(destination);
-        settings = settings with { Destination = destination, RetentionDays = 30, LastError = null };
-        Save(settings);
+        // Waits for a running backup, so its result cannot overwrite the new folder and the two
+        // saves never share the temp file.
+        gate.Wait(lifetime.Token);
+        try
+        {
+            settings = settings with { Destination = destination, RetentionDays = 30, LastError = null };
+            Save(settings);
+        }
+        finally
+        {
+            gate.Release();
+        }
     }
 
     private async Task<BackupSettings> RunAsync()
     {
-        // Serialises runs, so a scheduled backup and a manual "run now" never write or prune at
-        // the same time.
+        // Serialises runs and Configure, so a scheduled backup and a manual "run now" never write or
+        // prune at the same time.
         await gate.WaitAsync(lifetime.Token).ConfigureAwait(false);
         try
         {
