@@ -854,17 +854,18 @@ public partial class BusinessView : UserControl, IComponentConnector
                         ("الإجمالي", "Total", 1.1)));
                     invoice.Hint("الإجمالي " + Amount(purchase.Total));
                     // A return is offered only to managers; on success the invoice dialog closes
-                    // with a positive result.
+                    // with a positive result and the screen reloads.
                     if (session.IsManager) invoice.Button("مرتجع المورد", () =>
                     {
                         if (BusinessDialogs.ReturnPurchase(owner, db, session, purchase, lines))
-                        {
                             invoice.DialogResult = true;
-                            SetFeedback("تم تسجيل مرتجع المورد.");
-                        }
                     });
                     invoice.AddClose();
-                    invoice.ShowDialog();
+                    if (invoice.ShowDialog() == true)
+                    {
+                        await Refresh();
+                        SetFeedback("تم تسجيل مرتجع المورد.");
+                    }
                     break;
                 case JournalEntry journal:
                     await ShowJournalEntry(owner!, journal);
