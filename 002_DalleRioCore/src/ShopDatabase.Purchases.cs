@@ -104,7 +104,7 @@ public sealed partial class ShopDatabase
             if (existing.Count > 0)
             {
                 bool updatedPackaging = false;
-                if (updatePackaging && complete && !barcodeConflict && existingMatch is not null)
+                if (updatePackaging && complete && existingMatch is not null)
                 {
                     var current = existingMatch.Packaging; var supplied = draft.Packaging!;
                     // Mode, pack size, or pallet or inner counts that disagree with already
