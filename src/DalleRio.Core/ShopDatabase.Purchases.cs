@@ -67,7 +67,7 @@ public sealed partial class ShopDatabase
         using var images = rows.Any(static row => row.ImageFile.Length > 0) ? OpenInventoryImages(filePath, rows.Select(static row => row.ImageFile)) : null;
         using var connection = Open();
         using var tx = connection.BeginTransaction();
-        int created = 0, withoutBarcode = 0, incompletePackagingAccepted = 0, matched = 0, barcodesAdded = 0, deferredPackaging = 0, images2 = 0, imageProblems = 0, packagingUpdated = 0, packagingConflicts = 0;
+        int created = 0, withoutBarcode = 0, incompletePackagingAccepted = 0, matched = 0, barcodesAdded = 0, deferredPackaging = 0, imagesSaved = 0, imageProblems = 0, packagingUpdated = 0, packagingConflicts = 0;
         foreach (var (excelRow, draft, imageFile) in rows)
         {
             // LIMIT 2 is enough to tell no match, exactly one match and an ambiguous match apart.
@@ -134,7 +134,7 @@ public sealed partial class ShopDatabase
                 // existing data.
                 Execute(connection, tx, "UPDATE Products SET Barcode=COALESCE(Barcode,$barcode), Image=COALESCE(Image,$image) WHERE Id=$id", ("$barcode", importedBarcode), ("$image", image), ("$id", match.Id));
                 if (importedBarcode != null) barcodesAdded++;
-                if (image != null) images2++;
+                if (image != null) imagesSaved++;
                 continue;
             }
             // Any invalid new row aborts the whole import, because the transaction is never
@@ -143,10 +143,10 @@ public sealed partial class ShopDatabase
             catch (ShopException error) { throw InvalidInventoryRow(excelRow, error.Message); }
             created++;
             if (!complete) incompletePackagingAccepted++;
-            if (image != null) images2++;
+            if (image != null) imagesSaved++;
         }
         tx.Commit();
-        return new(created, matched, incompletePackagingAccepted, barcodesAdded, withoutBarcode, images2, imageProblems) { PackagingUpdated = packagingUpdated, DeferredPackaging = deferredPackaging, PackagingConflicts = packagingConflicts };
+        return new(created, matched, incompletePackagingAccepted, barcodesAdded, withoutBarcode, imagesSaved, imageProblems) { PackagingUpdated = packagingUpdated, DeferredPackaging = deferredPackaging, PackagingConflicts = packagingConflicts };
     }
 
     /// <summary>
