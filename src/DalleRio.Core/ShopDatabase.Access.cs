@@ -195,7 +195,7 @@ public sealed partial class ShopDatabase {
         // rejected instead of replacing the password.
         if(Execute(connection,null,"INSERT OR IGNORE INTO ManagerAccess VALUES(1,$credential)",("$credential",credential))!=1)
             throw new ShopException("كلمة سر المدير اتحددت بالفعل.");
-        return new(p.StoreId,null);
+        return new(license.StoreId,null);
     }
 
     public ShopSession SignInManager(string password) {
@@ -203,7 +203,7 @@ public sealed partial class ShopDatabase {
         // CheckPassword returns false when no credential exists, so sign-in fails until a password
         // has been set up.
         if(!CheckPassword(password,ReadManagerCredential(connection,null))) throw IncorrectCredentials();
-        return new(p.StoreId,null);
+        return new(license.StoreId,null);
     }
 
     public void ChangeManagerPassword(ShopSession manager,string currentPassword,string newPassword) {
@@ -220,7 +220,7 @@ public sealed partial class ShopDatabase {
     public ShopSession SignInEmployeeBadge(string barcode) {
         Employee? employee=FindEmployeeBarcode(barcode);
         if(employee==null || !employee.Active) throw new ShopException("بطاقة الموظف غير مسجّلة أو موقوفة.");
-        return new(p.StoreId,employee);
+        return new(license.StoreId,employee);
     }
 
     public IReadOnlyList<(long Id,string Name)> EmergencyEmployees() {
@@ -240,12 +240,12 @@ public sealed partial class ShopDatabase {
         // Only active employees that have an emergency credential can match. A missing row and a
         // wrong password give the same error.
         if(!reader.Read() || !CheckPassword(password,(byte[])reader.GetValue(6))) throw IncorrectCredentials();
-        return new(p.StoreId,ReadEmployee(reader));
+        return new(license.StoreId,ReadEmployee(reader));
     }
 
     private void RequireManager(ShopSession? session) {
         // A session from a different store is refused even if it is a manager session.
-        if(session==null || !session.IsManager || session.StoreId!=p.StoreId)
+        if(session==null || !session.IsManager || session.StoreId!=license.StoreId)
             throw new ShopException("العملية دي متاحة للمدير فقط.");
     }
 

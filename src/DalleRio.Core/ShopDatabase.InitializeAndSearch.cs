@@ -11,7 +11,7 @@ namespace DalleRio.Core;
 
 public sealed partial class ShopDatabase {
     public ShopDatabase(string filePath, StoreLicense store) {
-        p = store;
+        license = store;
         path = Path.GetFullPath(filePath);
     }
 
@@ -43,7 +43,7 @@ public sealed partial class ShopDatabase {
         Execute(connection, null, "PRAGMA journal_mode=WAL");
         using SqliteTransaction tx = connection.BeginTransaction();
         Execute(connection, tx, Schema);
-        Execute(connection, tx, "INSERT INTO Shop VALUES (1, $store)", ("$store", p.StoreId.ToString("D")));
+        Execute(connection, tx, "INSERT INTO Shop VALUES (1, $store)", ("$store", license.StoreId.ToString("D")));
         Execute(connection, tx, $"PRAGMA application_id={ApplicationId};");
         // A new database gets the base schema and then every upgrade from version 1 onwards.
         UpgradeSchema(connection, tx, 1); tx.Commit();

@@ -17,7 +17,7 @@ public sealed partial class ShopDatabase {
             items.Select(item => item.ProductId).Distinct().Count() != items.Count) {
             throw new ShopException("راجع المورد ورقم الفاتورة والبنود والتكاليف.");
         }
-        if (session != null && (session.StoreId != p.StoreId || !session.CanAccess(ShopSection.Purchases))) {
+        if (session != null && (session.StoreId != license.StoreId || !session.CanAccess(ShopSection.Purchases))) {
             throw new ShopException("الحساب ده معندوش صلاحية المشتريات.");
         }
         // A new sale price is allowed only for a session with inventory access; when no session is

@@ -249,7 +249,7 @@ public sealed partial class ShopDatabase
         // session, it must belong to this store and have cashier access.
         if (session is null
                 ? ReadManagerCredential(connection, transaction) is not null
-                : session.StoreId != p.StoreId || !session.CanAccess(ShopSection.Cashier))
+                : session.StoreId != license.StoreId || !session.CanAccess(ShopSection.Cashier))
         {
             throw new ShopException("سجّل الدخول بحساب عنده صلاحية الكاشير.");
         }
@@ -426,7 +426,7 @@ public sealed partial class ShopDatabase
     {
         using var command = Command(connection, transaction, "SELECT ReceiptName FROM Shop WHERE Id=1");
         // Falls back to the store name when no receipt name is stored.
-        return command.ExecuteScalar() as string ?? p.StoreName;
+        return command.ExecuteScalar() as string ?? license.StoreName;
     }
 
     public void SaveReceiptStoreName(string name, ShopSession manager)

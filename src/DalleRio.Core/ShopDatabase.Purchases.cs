@@ -57,7 +57,7 @@ public sealed partial class ShopDatabase
     /// <summary>Imports master data only; stock, money and pricing history stay outside the platform.</summary>
     public InventoryImportResult ImportProductsFromExcel(string filePath, ShopSession session, bool updatePackaging = false, bool requireCompletePackaging = false)
     {
-        if (session.StoreId != p.StoreId || !session.CanAccess(ShopSection.Inventory)) throw new ShopException("سجّل الدخول بحساب عنده صلاحية المخزون.");
+        if (session.StoreId != license.StoreId || !session.CanAccess(ShopSection.Inventory)) throw new ShopException("سجّل الدخول بحساب عنده صلاحية المخزون.");
         var rows = ReadInventoryWorkbook(filePath);
         // A barcode counts as duplicated only when it appears on rows naming different products. A
         // product here is department, category and upper-cased name. Repeating the same product

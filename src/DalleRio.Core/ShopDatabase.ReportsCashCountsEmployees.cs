@@ -163,7 +163,7 @@ PRAGMA user_version=8;");
         public long RecordCashCount(ShopSession session, Guid request, CashCountSnapshot snapshot,
             long counted, string note)
         {
-            if (session.StoreId != p.StoreId || !session.CanAccess(ShopSection.Cash))
+            if (session.StoreId != license.StoreId || !session.CanAccess(ShopSection.Cash))
                 throw new ShopException("تحتاج صلاحية الخزنة لحفظ الجرد.");
             note = note.Trim();
             if (counted < 0 || counted > MaxCashCount || request == Guid.Empty || note.Length > 180)

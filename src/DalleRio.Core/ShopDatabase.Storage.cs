@@ -222,7 +222,7 @@ public sealed partial class ShopDatabase
         using SqliteCommand query = Command(connection, transaction, "SELECT StoreId FROM Shop WHERE Id=1");
         // The backup must belong to the same store, so one shop's data cannot be restored into
         // another shop.
-        if (!string.Equals(query.ExecuteScalar() as string, p.StoreId.ToString("D"), StringComparison.Ordinal))
+        if (!string.Equals(query.ExecuteScalar() as string, license.StoreId.ToString("D"), StringComparison.Ordinal))
             throw new ShopException("النسخة الاحتياطية تخص محل تاني.");
         return (int)version;
     }

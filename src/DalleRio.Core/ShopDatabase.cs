@@ -12,7 +12,7 @@ public sealed partial class ShopDatabase
     public const long MaxCashCount = 99_999_999_000L;
     private const ShopSection StaffSections = ShopSection.Cashier | ShopSection.Inventory | ShopSection.Invoices | ShopSection.Purchases
         | ShopSection.Cash | ShopSection.Accounting | ShopSection.Reports | ShopSection.Overview;
-    readonly StoreLicense p;
+    readonly StoreLicense license;
     const int PageSize = 18;
     const int ApplicationId = 0x534D_504F;
     const int SchemaVersion = 12;
