@@ -93,8 +93,8 @@ public sealed partial class ShopDatabase {
         }
         // The account used depends on the method: 110 for cash, 120 for bank, and 210 for any
         // other defined method. The entry pairs that account with 130 for the total.
-        int ledger=method switch {PurchaseMethod.Cash=>110,PurchaseMethod.Bank=>120,_=>210};
-        Post(connection,transaction,DateOnly.FromDateTime(now.DateTime),$"مرتجع شراء #{purchaseNumber} · {supplierName}","purchase-return",Key(returnNumber),supplierId,Pair(ledger,130,total));
+        int ledger=method switch {PurchaseMethod.Cash=>Accounts.Cash,PurchaseMethod.Bank=>Accounts.Bank,_=>Accounts.Payable};
+        Post(connection,transaction,DateOnly.FromDateTime(now.DateTime),$"مرتجع شراء #{purchaseNumber} · {supplierName}","purchase-return",Key(returnNumber),supplierId,Pair(ledger,Accounts.Stock,total));
         transaction.Commit();
         // The returned lines carry the name and unit cost stored on the purchase, not whatever the
         // caller supplied.

@@ -106,7 +106,7 @@ public sealed partial class ShopDatabase {
         // cash, bank or supplier account picked by TenderAccount.
         Post(connection, tx, day, $"شراء #{number} · {supplier}", "purchase",
             Key(number), supplierId,
-            Pair(130, TenderAccount(method), total));
+            Pair(Accounts.Stock, TenderAccount(method), total));
         tx.Commit();
         return number;
     }
@@ -130,7 +130,7 @@ public sealed partial class ShopDatabase {
             throw new ShopException("مبلغ السداد أكبر من رصيد الخزنة الحالي.");
         var text = memo.Length == 0 ? "سداد مورد · " + supplier : "سداد مورد · " + supplier + " · " + memo;
         Post(connection, tx, Today(), text, "supplier-payment", NewKey(), supplierId,
-            Pair(210, TenderAccount(method), amount));
+            Pair(Accounts.Payable, TenderAccount(method), amount));
         tx.Commit();
     }
 
@@ -181,9 +181,9 @@ public sealed partial class ShopDatabase {
     /// instead of paid.
     /// </summary>
     private static int TenderAccount(PurchaseMethod method) => method switch {
-        PurchaseMethod.Cash => 110,
-        PurchaseMethod.Bank => 120,
-        _ => 210
+        PurchaseMethod.Cash => Accounts.Cash,
+        PurchaseMethod.Bank => Accounts.Bank,
+        _ => Accounts.Payable
     };
     public SaleReturn ReturnSaleForUser(Guid requestId, long saleNumber,
         IReadOnlyList<SaleReturnLine> items, PaymentMethod method, string reason,
@@ -288,13 +288,13 @@ public sealed partial class ShopDatabase {
                 $"مرتجع بيع #{saleNumber}", null, stamp, unknown);
         }
         // Cash refunds come from 110; every other method goes through 125.
-        var refundAccount = method == PaymentMethod.Cash ? 110 : 125;
+        var refundAccount = method == PaymentMethod.Cash ? Accounts.Cash : Accounts.Card;
         // Reverses revenue by debiting 410 against the refund account, and reverses cost by
         // debiting 130 and crediting 510 with the allocated cost.
         Post(connection, tx, DateOnly.FromDateTime(stamp.DateTime), $"مرتجع بيع #{saleNumber}",
             "sale-return", Key(returnId), null,
-            [.. Pair(410, refundAccount, total),
-             .. Pair(130, 510, costTotal)]);
+            [.. Pair(Accounts.Sales, refundAccount, total),
+             .. Pair(Accounts.Stock, Accounts.Cost, costTotal)]);
         tx.Commit();
         return new SaleReturn(returnId, requestId, saleNumber, stamp, employee,
             total, method, reason, lines);

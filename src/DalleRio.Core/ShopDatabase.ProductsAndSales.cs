@@ -225,7 +225,7 @@ public sealed partial class ShopDatabase
             Movement(connection, transaction, id, change, reason,
                 null, at, unknownQuantity);
             Post(connection, transaction, Today(), reason, "adjustment", NewKey(),
-                null, Pair(530, 130, cost));
+                null, Pair(Accounts.StockLoss, Accounts.Stock, cost));
         }
         transaction.Commit();
     }
@@ -319,15 +319,15 @@ public sealed partial class ShopDatabase
         // goes 510 against 130. Unpriced units add nothing to cost.
         Post(connection, transaction, DateOnly.FromDateTime(soldAt.DateTime), $"بيع #{number}", "sale",
             number.ToString(CultureInfo.InvariantCulture), null,
-            [.. Pair(payment.Method == PaymentMethod.Cash ? 110 : 125, 410, total),
-             .. Pair(510, 130, soldCost)]);
+            [.. Pair(payment.Method == PaymentMethod.Cash ? Accounts.Cash : Accounts.Card, Accounts.Sales, total),
+             .. Pair(Accounts.Cost, Accounts.Stock, soldCost)]);
         // Change the customer leaves behind is posted separately as cash against 420, keyed by the
         // sale number.
         if (payment.RetainedChange > 0)
         {
             Post(connection, transaction, DateOnly.FromDateTime(soldAt.DateTime),
                 $"باقي تركه العميل · فاتورة #{number}", "retained-change", Key(number), null,
-                Pair(110, 420, payment.RetainedChange));
+                Pair(Accounts.Cash, Accounts.OtherIncome, payment.RetainedChange));
         }
         // A completed sale removes any held cart with the same id.
         Execute(connection, transaction,

@@ -51,7 +51,7 @@ public sealed partial class ShopDatabase
         Execute(connection, tx, "UPDATE CostLots SET UnitCost=$cost WHERE ProductId=$id AND UnitCost IS NULL AND Remaining>0", ("$cost", unitCost), ("$id", productId));
         // The posted amount is the unpriced quantity times the unit cost. For example, 40 units at
         // 125 posts 5000, and checked guards the product.
-        Post(connection, tx, Today(), $"تقييم الرصيد المتاح للصنف #{productId}", "valuation", NewKey(), null, Pair(130, 310, checked(amount * unitCost)));
+        Post(connection, tx, Today(), $"تقييم الرصيد المتاح للصنف #{productId}", "valuation", NewKey(), null, Pair(Accounts.Stock, Accounts.Equity, checked(amount * unitCost)));
         tx.Commit();
     }
     /// <summary>Imports master data only; stock, money and pricing history stay outside the platform.</summary>
@@ -235,7 +235,7 @@ public sealed partial class ShopDatabase
         if (ScalarLong(connection, tx, "SELECT COUNT(*) FROM Suppliers WHERE Name=$name", ("$name", name)) > 0) throw new ShopException("اسم المورد مسجل بالفعل.");
         long id = ScalarLong(connection, tx, "INSERT INTO Suppliers(Name,Phone) VALUES($name,$phone) RETURNING Id", ("$name", name), ("$phone", phone));
         // The opening balance is posted even when it is zero, keyed by the supplier Id.
-        Post(connection, tx, Today(), "رصيد افتتاحي للمورد " + name, "supplier-opening", Key(id), id, Pair(310, 210, openingDue));
+        Post(connection, tx, Today(), "رصيد افتتاحي للمورد " + name, "supplier-opening", Key(id), id, Pair(Accounts.Equity, Accounts.Payable, openingDue));
         tx.Commit(); return id;
     }
     public BusinessPage<Supplier> Suppliers(string search, int page = 0)

@@ -155,8 +155,8 @@ public sealed partial class ShopDatabase
         // gets a fresh key, so repeated calls post separate entries.
         var (debit, credit, source, memo) = movement switch
         {
-            CashMovement.Deposit => (110, 310, "cash-deposit", "إيداع صاحب المحل"),
-            CashMovement.Withdrawal => (310, 110, "cash-withdrawal", "سحب صاحب المحل"),
+            CashMovement.Deposit => (Accounts.Cash, Accounts.Equity, "cash-deposit", "إيداع صاحب المحل"),
+            CashMovement.Withdrawal => (Accounts.Equity, Accounts.Cash, "cash-withdrawal", "سحب صاحب المحل"),
             _ => throw new ArgumentOutOfRangeException(nameof(movement))
         };
         using var connection = Open(); using var tx = connection.BeginTransaction();
@@ -181,7 +181,7 @@ public sealed partial class ShopDatabase
     /// </summary>
     static void EnsureCashAvailable(SqliteConnection connection, SqliteTransaction? tx, IReadOnlyList<JournalLine> lines)
     {
-        var delta = lines.Where(line => line.Account == 110).Sum(line => line.Credit - line.Debit);
+        var delta = lines.Where(line => line.Account == Accounts.Cash).Sum(line => line.Credit - line.Debit);
         if (delta > 0 && delta > ReadCashBalance(connection, tx)) throw new ShopException("المبلغ الخارج أكبر من رصيد الخزنة الحالي.");
     }
 

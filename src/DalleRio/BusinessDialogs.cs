@@ -643,9 +643,9 @@ internal static class BusinessDialogs
                 // Uses account 110 when paying from the first choice and 120 otherwise; the
                 // expense always debits account 520 and credits that account with the same amount,
                 // so the entry balances.
-                var cash = treasury.SelectedIndex == 0 ? 110 : 120;
+                var cash = treasury.SelectedIndex == 0 ? Accounts.Cash : Accounts.Bank;
                 await Task.Run(() => db.AddJournal(date, description,
-                [new(520, value, 0), new(cash, 0, value)]));
+                [new(Accounts.Expenses, value, 0), new(cash, 0, value)]));
             });
             return form.ShowDialog() == true;
         }

@@ -34,7 +34,7 @@ public partial class BusinessView : UserControl, IComponentConnector
     private int page;
     private int generation;
     private bool updatingPeriod;
-    private int activeAccount = 110;
+    private int activeAccount = Accounts.Cash;
     private DateOnly start;
     private DateOnly end;
     private string supplierQuery = "";
@@ -329,7 +329,7 @@ public partial class BusinessView : UserControl, IComponentConnector
             Amount(item.Expected), Amount(item.Counted), BusinessDialogs.CashDifference(item.Difference),
             item.SettlementEntry is not null ? "تمت التسوية"
             : item.Difference == 0 ? "مطابق" : item.CanSettle ? "بانتظار المدير" : "يلزم جرد جديد")),
-        (BusinessArea.Cash, _) => Project(db.Ledger(110, from, to, index),
+        (BusinessArea.Cash, _) => Project(db.Ledger(Accounts.Cash, from, to, index),
             ["رقم", "التاريخ", "البيان", "داخل الخزنة", "خارج الخزنة", "الرصيد"], item => new Row(null,
             item.Entry.ToString(), DisplayDay(item.Day), item.Memo, item.Debit == 0 ? "—" : Amount(item.Debit),
             item.Credit == 0 ? "—" : Amount(item.Credit), Amount(item.Balance))),
