@@ -52,15 +52,15 @@ public sealed record PurchaseItem(long ProductId, int Quantity, long UnitCost)
 
     public void Validate()
     {
-        if (ProductId <= 0 || Quantity is <= 0 or > MaxQuantity || UnitCost is < 0 or > 99_999_999 ||
-            NewSalePrice is < 0 or > 99_999_999)
+        if (ProductId <= 0 || Quantity is <= 0 or > MaxQuantity || UnitCost is < 0 or > Money.MaxPrice ||
+            NewSalePrice is < 0 or > Money.MaxPrice)
         {
             throw new ShopException("راجع كمية القطع وأسعار الشراء والبيع.");
         }
         // The product is cast to long so that comparing carton pieces with Quantity cannot
         // overflow.
         if (Carton is { } carton && (carton.Count < 0 || carton.UnitsPerPack <= 1 ||
-            (long)carton.Count * carton.UnitsPerPack > Quantity || carton.Price < 0 || carton.Price > 99_999_999L * carton.UnitsPerPack ||
+            (long)carton.Count * carton.UnitsPerPack > Quantity || carton.Price < 0 || carton.Price > Money.MaxPrice * carton.UnitsPerPack ||
             UnitCost != carton.Price / carton.UnitsPerPack))
         {
             throw new ShopException("راجع عدد الكراتين وحجم الكرتونة وسعرها.");

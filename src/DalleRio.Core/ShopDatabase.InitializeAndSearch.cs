@@ -20,7 +20,7 @@ public sealed partial class ShopDatabase {
         using SqliteConnection connection = Open();
         // Only a file stamped with this application_id is upgraded. Any other non-empty file is
         // rejected below.
-        if (ScalarLong(connection, null, "PRAGMA application_id") == 1397575759L) {
+        if (ScalarLong(connection, null, "PRAGMA application_id") == ApplicationId) {
             int version = CheckIdentity(connection, null);
             if (version == SchemaVersion) return;
             // The label only names the backup file. Versions not listed fall back to "packaging".
@@ -49,7 +49,7 @@ public sealed partial class ShopDatabase {
         UpgradeSchema(connection, tx, 1); tx.Commit();
     }
 
-    public ProductPage SearchProducts(string query, string category, int page, int pageSize = 18, string? department = null, string? stockState = null, bool availableFirst = false) {
+    public ProductPage SearchProducts(string query, string category, int page, int pageSize = PageSize, string? department = null, string? stockState = null, bool availableFirst = false) {
         string search = query.Trim();
         string normalized = NormalizeProductSearch(search);
         // LIKE wildcards and the escape character are escaped so that user text matches literally.

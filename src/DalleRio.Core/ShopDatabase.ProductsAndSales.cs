@@ -116,7 +116,7 @@ public sealed partial class ShopDatabase
         if (name is not { Length: > 0 and <= 120 } ||
             category is not { Length: > 0 and <= 60 } ||
             department?.Length > 60 || barcode?.Length > 80 ||
-            draft.Price is < 0 or > 99_999_999 || draft.Image?.Length > 262_144 || openingStock < 0)
+            draft.Price is < 0 or > Money.MaxPrice || draft.Image?.Length > 262_144 || openingStock < 0)
         {
             throw new ShopException("راجع اسم الصنف والفئة والباركود والسعر والرصيد.");
         }

@@ -40,7 +40,7 @@ public sealed partial class ShopDatabase
     /// <summary>Records the purchase-equivalent cost for pre-ledger opening stock exactly once.</summary>
     public void ValueOpeningStock(long productId, long unitCost)
     {
-        if (unitCost is < 0 or > 99_999_999) throw new ShopException("اكتب تكلفة الوحدة بالقيمة الصحيحة.");
+        if (unitCost is < 0 or > Money.MaxPrice) throw new ShopException("اكتب تكلفة الوحدة بالقيمة الصحيحة.");
         using var connection = Open(); using var tx = connection.BeginTransaction();
         // Only unpriced lots that still hold stock count. After a valuation, the same query
         // returns 0, which makes a second valuation fail.

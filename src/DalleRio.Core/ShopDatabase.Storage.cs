@@ -217,7 +217,7 @@ public sealed partial class ShopDatabase
         // A file is accepted only if its application_id matches this program's tag and its version
         // is between 1 and SchemaVersion inclusive; a newer file is refused rather than opened
         // with an older layout.
-        if (ScalarLong(connection, transaction, "PRAGMA application_id") != 0x534D504F ||
+        if (ScalarLong(connection, transaction, "PRAGMA application_id") != ApplicationId ||
             version is < 1 or > SchemaVersion) throw new ShopException("الملف مش نسخة DalleRio متوافقة.");
         using SqliteCommand query = Command(connection, transaction, "SELECT StoreId FROM Shop WHERE Id=1");
         // The backup must belong to the same store, so one shop's data cannot be restored into
@@ -261,7 +261,7 @@ public sealed partial class ShopDatabase
         // is allowed.
         if (id == Guid.Empty || items.Count is 0 or > 1000 ||
             items.Any(item => item.ProductId <= 0 || item.Quantity is <= 0 or > 100_000 ||
-                item.UnitPrice is < 0 or > 99_999_999 ||
+                item.UnitPrice is < 0 or > Money.MaxPrice ||
                 string.IsNullOrWhiteSpace(item.Name) || item.Name.Length > 120) ||
             items.Select(item => item.ProductId).Distinct().Count() != items.Count)
             throw new ShopException("راجع الأصناف والكميات الموجودة في الفاتورة.");

@@ -563,7 +563,7 @@ internal static class BusinessDialogs
             // The same 99,999,999,000 upper bound applies here as for journal lines; checked
             // arithmetic throws on overflow instead of wrapping silently.
             var valid = Money.TryParse(counted.Text, out var value) &&
-                value <= 99_999_999_000;
+                value <= ShopDatabase.MaxCashCount;
             save.IsEnabled = valid;
             result.Text = valid
                 ? CashDifference(checked(value - snapshot.Balance))

@@ -390,7 +390,7 @@ internal sealed class ProductWindow : FormWindow
         // supplies the name.
         var categoryName = category.SelectedItem is CatalogChoice picked ? picked.Value ?? customCategory.Text : "";
         // The price cap keeps the stored selling price bounded; a price of zero is still accepted.
-        if (string.IsNullOrWhiteSpace(name.Text) || string.IsNullOrWhiteSpace(categoryName) || !Money.TryParse(price.Text, out var cost) || cost > 99_999_999)
+        if (string.IsNullOrWhiteSpace(name.Text) || string.IsNullOrWhiteSpace(categoryName) || !Money.TryParse(price.Text, out var cost) || cost > Money.MaxPrice)
         {
             Error.Text = "اكتب اسم الصنف والفئة وسعر بيع صحيح.";
             return;
