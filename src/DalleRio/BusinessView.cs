@@ -9,7 +9,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using System.Windows.Markup;
 using System.Windows.Media;
 using DalleRio.Core;
 
@@ -20,7 +19,7 @@ namespace DalleRio;
     "StyleCop.CSharp.ReadabilityRules",
     "SA1118:Parameter must not span multiple lines",
     Justification = "The tab and section tables are structural data.")]
-public partial class BusinessView : UserControl, IComponentConnector
+public partial class BusinessView : UserControl
 {
     private const int ProfitTab = 0;
     private const int JournalTab = 1;
