@@ -212,7 +212,7 @@ public sealed partial class ShopDatabase
         return false;
     }
     private static string CellText(IXLCell cell) => cell.GetString().Trim();
-    private static int Column(System.Linq.ILookup<string, int> cells, params string[] labels)
+    private static int Column(ILookup<string, int> cells, params string[] labels)
     {
         // The first label that appears with a column number above 0 wins. 0 means no label was
         // found.

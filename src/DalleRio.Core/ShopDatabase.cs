@@ -205,8 +205,8 @@ public sealed partial class ShopDatabase
         search = search.Trim();
         // Digits after an optional '#' are tried as an entry id. If parsing fails, number stays 0,
         // so the search falls back to the memo substring, matched case-insensitively with lower().
-        long.TryParse(Money.Digits(search.TrimStart('#')), System.Globalization.NumberStyles.None,
-            System.Globalization.CultureInfo.InvariantCulture, out var number);
+        long.TryParse(Money.Digits(search.TrimStart('#')), NumberStyles.None,
+            CultureInfo.InvariantCulture, out var number);
         using var connection = Open();
         using var command = Command(connection, null, """
             SELECT j.Id,j.Day,j.Memo,j.Source,(SELECT SUM(Debit) FROM JournalLines WHERE EntryId=j.Id)
@@ -230,7 +230,7 @@ public sealed partial class ShopDatabase
         return row.Read() ? ReadJournal(row) : null;
     }
 
-    static JournalEntry ReadJournal(Microsoft.Data.Sqlite.SqliteDataReader row)
+    static JournalEntry ReadJournal(SqliteDataReader row)
         => new(row.GetInt64(0), row.GetString(1), row.GetString(2), row.GetString(3), row.GetInt64(4));
 
     public IReadOnlyList<JournalLine> JournalDetails(long entry)
@@ -379,7 +379,7 @@ public sealed partial class ShopDatabase
     /// Pages hold 60 rows. A negative page is clamped to the first page, so page 2 skips 120 rows.
     /// </summary>
     static long Offset(int page) => 60L * Math.Max(0, page);
-    static List<T> ReadRows<T>(SqliteCommand command, Func<Microsoft.Data.Sqlite.SqliteDataReader, T> map)
+    static List<T> ReadRows<T>(SqliteCommand command, Func<SqliteDataReader, T> map)
     {
         using var row = command.ExecuteReader(); var rows = new List<T>();
         while (row.Read()) rows.Add(map(row)); return rows;
@@ -388,14 +388,14 @@ public sealed partial class ShopDatabase
     /// Queries using this ask for LIMIT 61. The 61st row only signals that another page exists and
     /// is dropped before returning.
     /// </summary>
-    static BusinessPage<T> ReadPage<T>(SqliteCommand command, Func<Microsoft.Data.Sqlite.SqliteDataReader, T> map)
+    static BusinessPage<T> ReadPage<T>(SqliteCommand command, Func<SqliteDataReader, T> map)
     {
         var rows = ReadRows(command, map);
         var more = rows.Count > 60;
         if (more) rows.RemoveAt(60);
         return new(rows, more);
     }
-    static LedgerLine ReadLedger(Microsoft.Data.Sqlite.SqliteDataReader row)
+    static LedgerLine ReadLedger(SqliteDataReader row)
         => new(row.GetInt64(0), row.GetString(1), row.GetString(2), row.GetInt64(3), row.GetInt64(4), row.GetInt64(5));
     /// <summary>
     /// Stock of 1 to 3 counts as low and 0 as out. Inventory value sums only lots with a unit cost,

@@ -15,7 +15,7 @@ public partial class App : Application
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "DalleRio");
 
-    private System.Threading.Mutex? instance;
+    private Mutex? instance;
 
     protected override async void OnStartup(StartupEventArgs e)
     {
@@ -30,7 +30,7 @@ public partial class App : Application
             using var account = WindowsIdentity.GetCurrent();
             // One mutex per Windows user SID; a second launch by the same user shows a notice and
             // exits, while other users can still run their own copy.
-            instance = new System.Threading.Mutex(true, @"Global\DalleRio-" + account.User?.Value, out var firstInstance);
+            instance = new Mutex(true, @"Global\DalleRio-" + account.User?.Value, out var firstInstance);
             if (!firstInstance)
             {
                 MessageBox.Show("DalleRio مفتوح بالفعل.", "DalleRio", MessageBoxButton.OK, MessageBoxImage.Information);
